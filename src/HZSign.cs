@@ -270,7 +270,7 @@ namespace LantaVan
         /// <returns></returns>
         public static byte[] ReadFile(string filePath)
         {
-            FileStream temp = new FileStream(filePath, FileMode.Open);
+            FileStream temp = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             byte[] data = new byte[temp.Length];
             temp.Read(data, 0, data.Length);
             temp.Close();

@@ -64,7 +64,12 @@ namespace LantaVan.Tests
         [Fact]
         public void KeyFromTheFileBelongsToItsCertificate()
         {
-            var der = FileDer();
+            byte[] der;
+            // Another reader that shares the file for reading only must not stop it being read.
+            using (new FileStream(CertFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                der = FileDer();
+            }
             var key = SecurityUtils2.GetPrivateKeyFromSM2(der, Password);
             var publicKey = (ECPublicKeyParameters)SecurityUtils2.GetCertFromSM2(der).GetPublicKey();
             Assert.Equal(publicKey.Q, key.Parameters.G.Multiply(key.D).Normalize());
