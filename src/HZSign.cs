@@ -118,15 +118,15 @@ namespace LantaVan
                 byte[] sm2data = SecurityUtils2.ReadFile(sm2);
                 // The certificate file holds base64 text, so it is decoded to DER bytes before any
                 // ASN.1 parsing.
-                byte[] pfxData = Convert.FromBase64String(Encoding.UTF8.GetString(sm2data));
-                var key = SecurityUtils2.GetPrivateKeyFromSM2(pfxData, password);
-                var m_marker = new SM2Signer(new SM3Digest());
+                byte[] der = Convert.FromBase64String(Encoding.UTF8.GetString(sm2data));
+                var key = SecurityUtils2.GetPrivateKeyFromSM2(der, password);
+                var signer = new SM2Signer(new SM3Digest());
                 // The signer ID enters the SM2 hash, so a verifier must use the same ID bytes or
                 // verification fails.
-                m_marker.Init(true, new ParametersWithID(key, userId));
-                m_marker.BlockUpdate(data, 0, data.Length);
-                var signature = m_marker.GenerateSignature();
-                var cert = SecurityUtils2.GetCertFromSM2(pfxData);
+                signer.Init(true, new ParametersWithID(key, userId));
+                signer.BlockUpdate(data, 0, data.Length);
+                var signature = signer.GenerateSignature();
+                var cert = SecurityUtils2.GetCertFromSM2(der);
 
                 var number = cert.SerialNumber;
                 var issuerAndSerialNumber = new IssuerAndSerialNumber(cert.IssuerDN, number);
@@ -140,12 +140,12 @@ namespace LantaVan
                 // must rebuild them from the same parameters with PrepareSignData.
                 var contentInfo = new ContentInfo(new DerObjectIdentifier("1.2.156.10197.6.1.4.2.1"), null);
                 var signers = new DerSet(signerInfo);
-                Asn1EncodableVector tv = new Asn1EncodableVector();
-                tv.Add(Asn1Object.FromByteArray(cert.GetEncoded()));
-                var certs = new BerSet(tv);
+                Asn1EncodableVector certVector = new Asn1EncodableVector();
+                certVector.Add(Asn1Object.FromByteArray(cert.GetEncoded()));
+                var certs = new BerSet(certVector);
                 var signedData = new SignedData(new DerInteger(1), digestAlgorithms, contentInfo, certs, null, signers);
-                var contentInfo1 = new ContentInfo(new DerObjectIdentifier("1.2.156.10197.6.1.4.2.2"), signedData);
-                var detachedSignature = contentInfo1.GetEncoded();
+                var signedContentInfo = new ContentInfo(new DerObjectIdentifier("1.2.156.10197.6.1.4.2.2"), signedData);
+                var detachedSignature = signedContentInfo.GetEncoded();
                 return Convert.ToBase64String(detachedSignature);
             }
             catch (System.Exception ex)
