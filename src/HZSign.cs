@@ -37,8 +37,7 @@ namespace LantaVan
         public string Sign(string certurl, string certpassword, Dictionary<string, object> map)
         {
             // The count argument is passed through as 10, and the signing shown does not read it.
-            SecurityUtils2 pp = new SecurityUtils2();
-            return pp.Sign(certurl, certpassword, map, 10);
+            return new SecurityUtils2().Sign(certurl, certpassword, map, 10);
         }
     }
 
@@ -128,8 +127,7 @@ namespace LantaVan
                 var signature = signer.GenerateSignature();
                 var cert = SecurityUtils2.GetCertFromSM2(der);
 
-                var number = cert.SerialNumber;
-                var issuerAndSerialNumber = new IssuerAndSerialNumber(cert.IssuerDN, number);
+                var issuerAndSerialNumber = new IssuerAndSerialNumber(cert.IssuerDN, cert.SerialNumber);
                 var digestAlgorithms = new DerSet(new AlgorithmIdentifier(new DerObjectIdentifier("1.2.156.10197.1.401"), DerNull.Instance));
                 var digestAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier("1.2.156.10197.1.401"), DerNull.Instance);
                 var signatureAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier("1.2.156.10197.1.301.1"), DerNull.Instance);
@@ -188,8 +186,7 @@ namespace LantaVan
                 cipher.Init(false, ivAndKey);
                 var data2 = new byte[cipher.GetOutputSize(data.Length)];
                 var n = cipher.ProcessBytes(data, 0, data.Length, data2, 0);
-                var flen = cipher.DoFinal(data2, n);
-                n += flen;
+                n += cipher.DoFinal(data2, n);
                 byte[] data3;
                 // GetOutputSize reserves room for a padding block, so after padding is stripped n
                 // is usually smaller than the buffer, and only the first n bytes are kept.
@@ -215,8 +212,7 @@ namespace LantaVan
                     data3 = data2;
                 }
 
-                var key = new ECPrivateKeyParameters(new BigInteger(data3), domainParams);
-                return key;
+                return new ECPrivateKeyParameters(new BigInteger(data3), domainParams);
             }
             catch (System.Exception ex)
             {
@@ -239,8 +235,7 @@ namespace LantaVan
             // that holds the key.
             var o = ((Asn1Sequence)seq[2])[1];
             var data = ((Asn1OctetString)o).GetOctets();
-            var x = new X509Certificate(X509CertificateStructure.GetInstance(data));
-            return x;
+            return new X509Certificate(X509CertificateStructure.GetInstance(data));
         }
 
         /// <summary>
