@@ -36,7 +36,7 @@ namespace LantaVan
         /// <param name="map"></param>
         public string Sign(string certurl, string certpassword, Dictionary<string, object> map)
         {
-            // The count argument is passed through as 10, and the signing shown does not read it.
+            // The count argument is passed through as 10, and Sign does not read it.
             return new SecurityUtils2().Sign(certurl, certpassword, map, 10);
         }
     }
